@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace TodoJwt.Domain
+{
+    public class TodoUser : IdentityUser
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace TodoJwt.Dto.Input
+{
+    public class TotpRegisterInputDto
+    {
+        [Required]
+        public string Token { get; set; }
+    }
+}
