@@ -11,6 +11,7 @@ using TodoJwt.Dto.Input;
 using TodoJwt.Domain;
 using AutoMapper;
 using TodoJwt.Dto.Output;
+using TodoJwt.Services;
 
 namespace TodoJwt.Controllers
 {
@@ -23,14 +24,16 @@ namespace TodoJwt.Controllers
 	{
 		private readonly UnitOfWork _unitOfWork;
 		private readonly IMapper _mapper;
+		private readonly CipherService _cipherService;
 		/// <summary>
 		/// Set per request by GetCurrentUser; every action must call it before using _userId.
 		/// </summary>
 		private string _userId;
-		public TodoController(UnitOfWork unitOfWork, IMapper mapper)
+		public TodoController(UnitOfWork unitOfWork, IMapper mapper, CipherService cipherService)
 		{
 			_unitOfWork = unitOfWork;
 			_mapper = mapper;
+			_cipherService = cipherService;
 		}
 
 		[HttpGet]
@@ -131,11 +134,11 @@ namespace TodoJwt.Controllers
 		}
 
 		/// <summary>
-		/// Reads the NameIdentifier claim; null when the token lacks it.
+		/// Reads the NameIdentifier claim, which holds the user id encrypted, and decrypts it.
 		/// </summary>
 		private void GetCurrentUser()
 		{
-			_userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
+			_userId = _cipherService.Decrypt(User.FindFirstValue(ClaimTypes.NameIdentifier));
 		}
 	}
 }

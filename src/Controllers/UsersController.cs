@@ -44,9 +44,7 @@ namespace TodoJwt.Controllers
 
             if (!result.Key)
             {
-                // Forbid treats result.Value as an authentication scheme name, not as a message to
-                // the client.
-                return Forbid(result.Value);
+                return StatusCode(403, result.Value);
             }
 
             return Ok();
@@ -84,7 +82,7 @@ namespace TodoJwt.Controllers
 
             if (!result.Key)
             {
-                return Forbid(result.Value);
+                return StatusCode(403, result.Value);
             }
 
             return Ok();
@@ -101,7 +99,7 @@ namespace TodoJwt.Controllers
             var result = await _unitOfWork.IdentityRepository.Generate2FaKeyAsync(_userId);
             if (!result.Key)
             {
-                return Forbid(result.Value);
+                return StatusCode(403, result.Value);
             }
 
             return Ok(result.Value);
@@ -114,7 +112,7 @@ namespace TodoJwt.Controllers
             var result = await _unitOfWork.IdentityRepository.Confirm2FaAuthenticatorAsync(_userId, dto.Token);
             if (!result.Key)
             {
-                return Forbid(result.Value);
+                return StatusCode(403, result.Value);
             }
 
             return Ok(result.Value);
@@ -127,7 +125,7 @@ namespace TodoJwt.Controllers
             var result = await _unitOfWork.IdentityRepository.Disable2FaAsync(_userId);
             if (!result.Key)
             {
-                return Forbid(result.Value);
+                return StatusCode(403, result.Value);
             }
 
             return Ok(result.Value);

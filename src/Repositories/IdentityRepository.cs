@@ -68,7 +68,7 @@ namespace TodoJwt.Repositories
             {
                 var user = await _userManager.FindByIdAsync(userId);
                 IdentityResult result = await _userManager.ChangePasswordAsync(user, oldPass, newPass);
-                return result != IdentityResult.Success ? new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.ToString()) : new KeyValuePair<bool, string>(true, string.Empty);
+                return result != IdentityResult.Success ? new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.Description) : new KeyValuePair<bool, string>(true, string.Empty);
             }
             catch(Exception ex)
             {
@@ -98,9 +98,9 @@ namespace TodoJwt.Repositories
                 var result = await _userManager.ChangeEmailAsync(user, newEmail, token);
                 if(result != IdentityResult.Success)
                 {
-                    return new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.ToString());
+                    return new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.Description);
                 }
-                user.UserName = newEmail;
+                await _userManager.SetUserNameAsync(user, newEmail);
                 return new KeyValuePair<bool, string>(true, string.Empty);
 
             }
@@ -241,7 +241,7 @@ namespace TodoJwt.Repositories
 
                 var user = await _userManager.FindByIdAsync(userId);
                 var result = await _userManager.SetTwoFactorEnabledAsync(user, false);
-                return result != IdentityResult.Success ? new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.ToString()) : new KeyValuePair<bool, string>(true, string.Empty);
+                return result != IdentityResult.Success ? new KeyValuePair<bool, string>(false, result.Errors.FirstOrDefault()?.Description) : new KeyValuePair<bool, string>(true, string.Empty);
             }
             catch (Exception ex)
             {
@@ -341,7 +341,7 @@ namespace TodoJwt.Repositories
             await Task.Run(() =>
             {
                 var claims = new[] {
-                new Claim(JwtRegisteredClaimNames.Sub, user.Id),
+                new Claim(JwtRegisteredClaimNames.Sub, _cipherService.Encrypt(user.Id)),
                 new Claim(JwtRegisteredClaimNames.Jti,Guid.NewGuid().ToString()),
                 new Claim(ClaimTypes.Role,"access")
                 
@@ -369,7 +369,7 @@ namespace TodoJwt.Repositories
             await Task.Run(() =>
             {
                 var claims = new[] {
-                new Claim(JwtRegisteredClaimNames.Sub, user.Id),
+                new Claim(JwtRegisteredClaimNames.Sub, user.Email),
                 new Claim(JwtRegisteredClaimNames.Jti,Guid.NewGuid().ToString()),
                 new Claim(ClaimTypes.Role,"refresh")
 
