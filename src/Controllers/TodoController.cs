@@ -133,6 +133,26 @@ namespace TodoJwt.Controllers
 			return NoContent();
 		}
 
+		[HttpPut]
+		public async Task<IActionResult> MarkTodoItemAsDone([FromQuery]string name)
+		{
+			GetCurrentUser();
+			if (string.IsNullOrWhiteSpace(name))
+			{
+				return BadRequest();
+			}
+			var nameExists = await _unitOfWork.TodoRepository.TodoItemExistsAsync(_userId, name);
+			if (!nameExists)
+			{
+				return NotFound();
+			}
+
+			await _unitOfWork.TodoRepository.MarkTodoItemAsDoneAsync(_userId, name);
+			await _unitOfWork.SaveChangesAsync();
+
+			return NoContent();
+		}
+
 		/// <summary>
 		/// Reads the NameIdentifier claim, which holds the user id encrypted, and decrypts it.
 		/// </summary>

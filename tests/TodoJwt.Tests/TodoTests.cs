@@ -70,5 +70,18 @@ namespace TodoJwt.Tests
             Assert.Equal(404, (int)(await client.DeleteAsync("/todo?name=old")).StatusCode);
             Assert.Equal(400, (int)(await client.DeleteAsync("/todo")).StatusCode);
         }
+
+        [Fact]
+        public async Task MarkDoneSetsTheItemApartForTheIsDoneFilter()
+        {
+            var client = await _factory.SignedInClientAsync("done@test.io");
+            await client.PostAsJsonAsync("/todo", new { name = "done" });
+            await client.PostAsJsonAsync("/todo", new { name = "open" });
+            Assert.Equal(204, (int)(await client.PutAsync("/todo?name=done", null)).StatusCode);
+            Assert.Equal(404, (int)(await client.PutAsync("/todo?name=unknown", null)).StatusCode);
+
+            Assert.Equal(new[] { "done" }, await NamesAsync(client, "/todo?isDone=true"));
+            Assert.Equal(new[] { "open" }, await NamesAsync(client, "/todo?isDone=false"));
+        }
     }
 }
