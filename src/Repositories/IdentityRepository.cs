@@ -81,8 +81,7 @@ namespace TodoJwt.Repositories
             {
                 var user = await _userManager.FindByIdAsync(userId);
                 var token = await _userManager.GenerateChangeEmailTokenAsync(user,newEmail);
-                _mailhandler.SendEmailConfirmationAsync(newEmail, token);
-                return true;
+                return await _mailhandler.SendEmailConfirmationAsync(newEmail, token);
             }
             catch(Exception)
             {
@@ -255,7 +254,7 @@ namespace TodoJwt.Repositories
                 TodoUser user = await _userManager.FindByEmailAsync(email);
                 var str = await _userManager.GeneratePasswordResetTokenAsync(user);
                 var success = await _mailhandler.SendPasswordResetTokenAsync(email, str);
-                return new KeyValuePair<bool, string>(true, string.Empty);
+                return new KeyValuePair<bool, string>(success, string.Empty);
             }
             catch(Exception ex)
             {
@@ -301,6 +300,14 @@ namespace TodoJwt.Repositories
             try
             {
                 var t = new JwtSecurityTokenHandler();
+                // Signature, issuer and audience are checked here; expiry below, so that it answers "expired".
+                t.ValidateToken(refreshToken, new TokenValidationParameters
+                {
+                    ValidateLifetime = false,
+                    ValidIssuer = _configuration["Jwt:Issuer"],
+                    ValidAudience = _configuration["Jwt:Audience"],
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_configuration["Jwt:Key"]))
+                }, out _);
                 var token = t.ReadJwtToken(refreshToken);
                 bool isRefresh = token.Claims.ToList()[2].Value == "refresh";
                 if(token.Claims.FirstOrDefault()?.Value != email || !isRefresh)

@@ -3,8 +3,12 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Claims;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using Xunit;
 
 namespace TodoJwt.Tests
@@ -53,10 +57,14 @@ namespace TodoJwt.Tests
             Assert.Contains("\"kept\"", await client.GetStringAsync("/todo"));
 
             Assert.Equal(401, (int)(await client.PostAsJsonAsync("/sessions/refresh", new { email, refreshToken = accessToken })).StatusCode);
-            var expired = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(null, null,
+            var configuration = _factory.Services.GetRequiredService<IConfiguration>();
+            string RefreshToken(string key, int hoursLeft) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+                configuration["Jwt:Issuer"], configuration["Jwt:Audience"],
                 new[] { new Claim("sub", email), new Claim("jti", "1"), new Claim("role", "refresh") },
-                DateTime.UtcNow.AddHours(-3), DateTime.UtcNow.AddHours(-1)));
-            Assert.Equal(408, (int)(await client.PostAsJsonAsync("/sessions/refresh", new { email, refreshToken = expired })).StatusCode);
+                DateTime.UtcNow.AddHours(hoursLeft - 2), DateTime.UtcNow.AddHours(hoursLeft),
+                new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha512)));
+            Assert.Equal(408, (int)(await client.PostAsJsonAsync("/sessions/refresh", new { email, refreshToken = RefreshToken(configuration["Jwt:Key"], -1) })).StatusCode);
+            Assert.Equal(401, (int)(await client.PostAsJsonAsync("/sessions/refresh", new { email, refreshToken = RefreshToken(new string('k', 64), 1) })).StatusCode);
         }
     }
 }
