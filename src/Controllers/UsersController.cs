@@ -65,7 +65,7 @@ namespace TodoJwt.Controllers
 
             var result = await _unitOfWork.IdentityRepository.AttemptEmailChangeAsync(_userId, dto.Email);
             // A false result from the repository becomes a bare 403 with no body.
-            return result ? Ok() : (IActionResult) StatusCode(403);
+            return result ? Ok() : StatusCode(403);
         }
 
         [HttpPost("email")]
