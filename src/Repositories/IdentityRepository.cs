@@ -113,8 +113,7 @@ namespace TodoJwt.Repositories
             try
             {
                 var user = await _userManager.FindByEmailAsync(email);
-                var b = await _userManager.GetTwoFactorEnabledAsync(user);
-                return b;
+                return await _userManager.GetTwoFactorEnabledAsync(user);
             }
             catch {
                 return false; }
@@ -149,8 +148,7 @@ namespace TodoJwt.Repositories
             try
             {
                 var user = await _userManager.FindByEmailAsync(email);
-                var b = await _userManager.IsEmailConfirmedAsync(user);
-                return b;
+                return await _userManager.IsEmailConfirmedAsync(user);
                 
             }
             catch
@@ -279,9 +277,8 @@ namespace TodoJwt.Repositories
             try
             {
                 var user = await _userManager.FindByEmailAsync(email);
-                var str = await _userManager.GenerateEmailConfirmationTokenAsync(user);
-                var success = await _mailhandler.SendEmailConfirmationAsync(email, str);
-                return success;
+                var token = await _userManager.GenerateEmailConfirmationTokenAsync(user);
+                return await _mailhandler.SendEmailConfirmationAsync(email, token);
             }
             catch { return false; }
         }
