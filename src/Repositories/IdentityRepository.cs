@@ -250,8 +250,8 @@ namespace TodoJwt.Repositories
             try
             {
                 TodoUser user = await _userManager.FindByEmailAsync(email);
-                var str = await _userManager.GeneratePasswordResetTokenAsync(user);
-                var success = await _mailhandler.SendPasswordResetTokenAsync(email, str);
+                var token = await _userManager.GeneratePasswordResetTokenAsync(user);
+                var success = await _mailhandler.SendPasswordResetTokenAsync(email, token);
                 return new KeyValuePair<bool, string>(success, string.Empty);
             }
             catch(Exception ex)
@@ -296,16 +296,16 @@ namespace TodoJwt.Repositories
         {
             try
             {
-                var t = new JwtSecurityTokenHandler();
+                var tokenHandler = new JwtSecurityTokenHandler();
                 // Signature, issuer and audience are checked here; expiry below, so that it answers "expired".
-                t.ValidateToken(refreshToken, new TokenValidationParameters
+                tokenHandler.ValidateToken(refreshToken, new TokenValidationParameters
                 {
                     ValidateLifetime = false,
                     ValidIssuer = _configuration["Jwt:Issuer"],
                     ValidAudience = _configuration["Jwt:Audience"],
                     IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_configuration["Jwt:Key"]))
                 }, out _);
-                var token = t.ReadJwtToken(refreshToken);
+                var token = tokenHandler.ReadJwtToken(refreshToken);
                 bool isRefresh = token.Claims.ToList()[2].Value == "refresh";
                 if(token.Claims.FirstOrDefault()?.Value != email || !isRefresh)
                 {
@@ -323,20 +323,20 @@ namespace TodoJwt.Repositories
         }
         private string GetSignInError(SignInResult signInResult, bool is2FaEnabled = false)
         {
-            string str = "Unknown error";
+            string error = "Unknown error";
             if (signInResult.IsLockedOut)
             {
-                str = "Too many login attempts";
+                error = "Too many login attempts";
             }
             else if (signInResult.IsNotAllowed)
             {
-                str = "Invalid credential";
+                error = "Invalid credential";
             }
             else if (signInResult.RequiresTwoFactor && !is2FaEnabled)
             {
-                str = "Two factor code is required";
+                error = "Two factor code is required";
             }
-            return str;
+            return error;
         }
         /*metodo para generar el access key que va a ser usdo para llamar apis cuyo filto no esta dado por [allowanonimous]*/
         private async Task<string> GenerateAccessTokenAsync(TodoUser user)
